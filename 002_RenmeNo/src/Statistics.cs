@@ -12,7 +12,7 @@ namespace RenmeNo
 
         public static int OverallProgress(int Scale, out decimal Total)
         {
-            JobCollection WJobs = bitsManager.GetListofJobs();
+            JobCollection WJobs = RenmeNo.bitsManager.GetListofJobs();
             Total = 0;
             Double tBytes = 0;
 
@@ -39,7 +39,7 @@ namespace RenmeNo
 
         private static Job GetTransferringJob()
         {
-            JobCollection WJobs = bitsManager.GetListofJobs();
+            JobCollection WJobs = RenmeNo.bitsManager.GetListofJobs();
 
             //Get the current transferring job(only one at the same time)
             foreach (Job WJob in WJobs)
