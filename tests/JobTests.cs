@@ -28,7 +28,7 @@ namespace Tests
 
         public JobTests()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewTempPath());
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
@@ -68,6 +68,11 @@ namespace Tests
         {
             for (int i = 0; i < 100 && !done(); i++) { Thread.Sleep(100); }
             Assert.True(done());
+        }
+
+        static string NewTempPath()
+        {
+            return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         }
 
         static string[] Row(ListViewItem item)
@@ -152,7 +157,7 @@ namespace Tests
             using (new RenmeNo.RenmeNo())
             {
                 Job job = Manager.CreateJob("file.bin");
-                job.AddFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), Url + "file.bin");
+                job.AddFile(NewTempPath(), Url + "file.bin");
                 job.Description = "from the test";
                 JobAsItem.RefreshJobList();
                 JobAsItem item = (JobAsItem)JobAsItem.Items[0];
@@ -174,11 +179,11 @@ namespace Tests
         public void OverallProgressLeavesOutJobsOfUnknownSize()
         {
             decimal total;
-            Manager.CreateJob("unknown").AddFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), Url + "a");
+            Manager.CreateJob("unknown").AddFile(NewTempPath(), Url + "a");
             Assert.Equal(0, Statistics.OverallProgress(100, out total));
             Assert.Equal(0, total);
             Job known = Manager.CreateJob("known");
-            known.AddFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), Url + "slow/b");
+            known.AddFile(NewTempPath(), Url + "slow/b");
             known.ResumeJob();
             WaitFor(() => known.Progress.BytesTransferred == Data.Length / 2);
             Assert.Equal(50, Statistics.OverallProgress(100, out total));
@@ -190,7 +195,7 @@ namespace Tests
         {
             Assert.Equal("Idle Bandwitch Utilization: (None)", Statistics.TransferRateStr());
             Job job = Manager.CreateJob("slow");
-            job.AddFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), Url + "slow/c");
+            job.AddFile(NewTempPath(), Url + "slow/c");
             job.ResumeJob();
             WaitFor(() => job.State == JobState.Transferring);
             Assert.Equal("Idle Bandwitch Utilization: (Measuring)", Statistics.TransferRateStr());
