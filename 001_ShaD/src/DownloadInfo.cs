@@ -51,12 +51,14 @@ namespace ShaD
             // For debug - list all the jobs
             foreach (Job thisJob in Mgr.GetListofJobs())
             {
-                SaveAs(thisJob);
+                // A zero total shows "100%", as in the job list.
                 Console.WriteLine("{0} {1}% {2}",
                         thisJob.DisplayName,
-                        Math.Round(thisJob.Progress.BytesTransferred /
-                        thisJob.Progress.BytesTotal * 100, 2),
+                        thisJob.Progress.BytesTotal > 0 ? Math.Round(thisJob.Progress.BytesTransferred /
+                        thisJob.Progress.BytesTotal * 100, 2) : 100,
                         thisJob.StateString);
+                // After the line is written, as a completed job can no longer be read.
+                SaveAs(thisJob);
             }
         }
         /// <summary>
@@ -71,6 +73,8 @@ namespace ShaD
                 WebRequest getHead = WebRequest.Create(url);
                 getHead.Method = "HEAD";
                 Head = getHead.GetResponse();
+                // Only the headers are kept, so the connection is released now.
+                Head.GetResponseStream().Close();
             }
             catch (Exception e) { throw e; }
         }
