@@ -1,7 +1,7 @@
 // Stand-in for the Windows BITS service and its managed wrapper, which this machine does not have.
 // Jobs are the user's, not the process's: each job is one file under LocalApplicationData/BITS, so
 // every Manager in every process sees the same jobs. ResumeJob transfers the files over HTTP on a
-// background thread, into a partial file beside each local path.
+// background thread, into a partial file of the job's own beside each local path.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -140,7 +140,7 @@ namespace Microsoft.Msdn.Samples.BITS
             }
             foreach (string[] f in Files(lines))
             {
-                string part = f[0] + ".tmp";
+                string part = Part(f[0]);
                 if (!File.Exists(part)) { continue; }
                 if (keep && PartLength(f[0]).ToString() == f[2])
                 {
@@ -169,7 +169,7 @@ namespace Microsoft.Msdn.Samples.BITS
                         files[i][2] = (response.ContentLength < 0 ? -1 : have + response.ContentLength).ToString();
                         Update(l => l[i + 3] = string.Join("\t", files[i]));
                         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(files[i][0])));
-                        using (FileStream output = new FileStream(files[i][0] + ".tmp", have > 0 ? FileMode.Append : FileMode.Create))
+                        using (FileStream output = new FileStream(Part(files[i][0]), have > 0 ? FileMode.Append : FileMode.Create))
                         {
                             byte[] buffer = new byte[65536];
                             int read;
@@ -204,9 +204,17 @@ namespace Microsoft.Msdn.Samples.BITS
             }
         }
 
-        static long PartLength(string localPath)
+        /// <summary>
+        /// The job's own partial file, so two jobs for one local path do not share it.
+        /// </summary>
+        string Part(string localPath)
         {
-            FileInfo part = new FileInfo(localPath + ".tmp");
+            return localPath + "." + ID + ".tmp";
+        }
+
+        long PartLength(string localPath)
+        {
+            FileInfo part = new FileInfo(Part(localPath));
             return part.Exists ? part.Length : 0;
         }
 
