@@ -169,7 +169,10 @@ namespace Tests
                 Assert.Same(item, JobAsItem.Items[0]);
                 Assert.Equal(new[] { "file.bin", "100%", "0 MB", "from the test" }, Row(item));
                 Assert.Equal(10, item.ImageIndex);
+                Job second = Manager.CreateJob("second");
+                JobAsItem.RefreshJobList();
                 job.Cancel();
+                second.Cancel();
                 JobAsItem.RefreshJobList();
                 Assert.Empty(JobAsItem.Items);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Windows.Forms;
 using Microsoft.Msdn.Samples.BITS;
 
@@ -127,7 +128,8 @@ namespace RenmeNo
 		/// </summary>
 		private static void RemoveInvalid()
 		{
-			foreach (JobAsItem thisItem in Items)
+			// A copy of the items, as removing from the collection being walked skips the next one.
+			foreach (JobAsItem thisItem in new ArrayList(Items))
 			{
 				if (!thisItem.Validated)
 				{
