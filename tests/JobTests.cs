@@ -80,7 +80,7 @@ namespace Tests
             return item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
         }
 
-        // 001_ShaD
+        // ShaD
 
         [Fact]
         public void JobListShowsEachJobAndKeepsTheSelectedRow()
@@ -149,7 +149,7 @@ namespace Tests
             Assert.Empty(Manager.GetListofJobs());
         }
 
-        // 002_RenmeNo
+        // RenmeNo
 
         [Fact]
         public void RefreshJobListAddsUpdatesAndRemovesRows()
