@@ -50,7 +50,7 @@ namespace RenmeNo
 			{
 				decimal total;
 				JobAsItem.RefreshJobList();
-				Overall.Value = Statistics.OverallProgress(100, out total);
+				Overall.Value = Statistics.OverallProgress(Overall.Maximum, out total);
 				Rate.Text = Statistics.TransferRateStr();
 			};
 			RefreshTimer.Start();

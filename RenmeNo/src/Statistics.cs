@@ -14,7 +14,7 @@ namespace RenmeNo
         {
             JobCollection WJobs = RenmeNo.bitsManager.GetListofJobs();
             Total = 0;
-            Double tBytes = 0;
+            Double TransferredBytes = 0;
 
             //Get the Total size of all the downloading items that their total
             //bytes are known for now, Data=-1, Files=-1.
@@ -25,7 +25,7 @@ namespace RenmeNo
                 if (WJob.Progress.BytesTotal != ulong.MaxValue)
                 {
                     Total += WJob.Progress.BytesTotal;
-                    tBytes += (Double)WJob.Progress.BytesTransferred;
+                    TransferredBytes += (Double)WJob.Progress.BytesTransferred;
                 }
             }
 
@@ -34,7 +34,7 @@ namespace RenmeNo
                 return 0;
 
             // The result is scaled to Scale, for example 50 MB of 200 MB at Scale 100 gives 25.
-            return (int)(tBytes / (Double)Total * Scale);
+            return (int)(TransferredBytes / (Double)Total * Scale);
         }
 
         private static Job GetTransferringJob()
@@ -81,16 +81,15 @@ namespace RenmeNo
                     if (Stopwatch.ElapsedMilliseconds > 3001)
                     {
                         Double Transfered = (Double)(WJob.Progress.BytesTransferred - LastTransferingJobProgress);
-                        Double Milliseconds = (Double)Stopwatch.ElapsedMilliseconds;
-                        Double MagicN = (Transfered * 1000 / Milliseconds); // Bytes/s
+                        Double Rate = (Transfered * 1000 / Stopwatch.ElapsedMilliseconds); // Bytes/s
                         // To KB, 1024bytes = 1KB
-                        MagicN = Math.Round(MagicN / 1024, 1);
+                        Rate = Math.Round(Rate / 1024, 1);
                         // Reset timer
                         Stopwatch.Reset();
                         Stopwatch.Start();
                         LastTransferingJobProgress = WJob.Progress.BytesTransferred;
-                        CurrentRate = MagicN;
-                        return MagicN;
+                        CurrentRate = Rate;
+                        return Rate;
                     }
                     else
                     {
